@@ -1,0 +1,9 @@
+namespace IposServices.Interfaces
+{
+    public interface IReadOnlyService<TDto, TKey, TFilter>
+    {
+        Task<TDto> GetAsync(TKey id);
+
+        Task<List<TDto>> GetListAsync(TFilter filter);
+    }
+}

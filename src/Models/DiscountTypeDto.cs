@@ -1,0 +1,15 @@
+namespace IposServices.Models
+{
+    public class DiscountTypeDto
+    {
+        public string? DiscountTypeId { get; set; }
+
+        public string? Code { get; set; }
+
+        public string? Name { get; set; }
+
+        public string? CategoryCode { get; set; }
+
+        public bool IsEnabled { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace IposServices.Models.InterfaceModels
+{
+    public class DateListFilter { }
+}
