@@ -264,9 +264,9 @@ namespace IposServices.Services
                 SecureSocketOptions secureOption = SecureSocketOptions.Auto;
                 if (!string.IsNullOrEmpty(smtpSecureOption))
                 {
-                    // If the value cannot be parsed, TryParse sets the option to its default
-                    // value, not to Auto.
-                    Enum.TryParse(smtpSecureOption, true, out secureOption);
+                    // A value that cannot be parsed keeps Auto.
+                    if (Enum.TryParse(smtpSecureOption, true, out SecureSocketOptions parsedOption))
+                        secureOption = parsedOption;
                 }
 
                 // ✅ Зареждаме чекването за сертификат

@@ -99,6 +99,25 @@ namespace IposServices.Tests
         }
 
         [Fact]
+        public async Task SendReceiptAsync_KeepsAutoForASecureOptionThatDoesNotParse()
+        {
+            unitOfWork.Query<ClientCustomizations>().Single(c => c.CustomizationAttribute == "SmtpSecureOption").CustomizationValue = "TLS";
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                await service.SendReceiptAsync("C1", new EmailDto { XmlFile = File(Guid.NewGuid() + ".xml", ReceiptXml) });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("SecureOption: Auto;", log.ToString());
+        }
+
+        [Fact]
         public async Task SendReceiptAsync_StopsForAnUnknownClientOrAnXmlWithNoEmailCustomer()
         {
             var xml = File("r.xml", ReceiptXml.Replace("<IDType>01", "<IDType>02"));
