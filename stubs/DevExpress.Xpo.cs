@@ -23,13 +23,7 @@ namespace DevExpress.Xpo
     /// <summary>Base of the persistent classes: an object created with a session belongs to it.</summary>
     public abstract class XPLiteObject
     {
-        protected XPLiteObject(Session session)
-        {
-            Session = session;
-            session.Add(this);
-        }
-
-        public Session Session { get; }
+        protected XPLiteObject(Session session) => session.Add(this);
     }
 
     public static class XPQueryExtensions
