@@ -264,8 +264,8 @@ namespace IposServices.Services
                 SecureSocketOptions secureOption = SecureSocketOptions.Auto;
                 if (!string.IsNullOrEmpty(smtpSecureOption))
                 {
-                    // A value that cannot be parsed keeps Auto.
-                    if (Enum.TryParse(smtpSecureOption, true, out SecureSocketOptions parsedOption))
+                    // A value that cannot be parsed, or that names no defined option, keeps Auto.
+                    if (Enum.TryParse(smtpSecureOption, true, out SecureSocketOptions parsedOption) && Enum.IsDefined(parsedOption))
                         secureOption = parsedOption;
                 }
 

@@ -98,10 +98,12 @@ namespace IposServices.Tests
             Assert.Equal(ReceiptXml, await System.IO.File.ReadAllTextAsync(Path.Combine(ArchiveFolder, name + ".xml")));
         }
 
-        [Fact]
-        public async Task SendReceiptAsync_KeepsAutoForASecureOptionThatDoesNotParse()
+        [Theory]
+        [InlineData("TLS")]
+        [InlineData("99")]
+        public async Task SendReceiptAsync_KeepsAutoForASecureOptionThatNamesNoOption(string value)
         {
-            unitOfWork.Query<ClientCustomizations>().Single(c => c.CustomizationAttribute == "SmtpSecureOption").CustomizationValue = "TLS";
+            unitOfWork.Query<ClientCustomizations>().Single(c => c.CustomizationAttribute == "SmtpSecureOption").CustomizationValue = value;
             var log = new StringWriter();
             var console = Console.Out;
             Console.SetOut(log);
