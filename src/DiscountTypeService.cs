@@ -1,11 +1,8 @@
-using DevExpress.Data.Linq.Helpers;
 using IposCoreXPO.HQR;
 using IposServices.Interfaces;
 using IposServices.Models;
 using IposServices.Models.InterfaceModels;
 using DevExpress.Xpo;
-using DevExpress.Xpo.DB.Helpers;
-using System.Linq;
 
 namespace IposServices.Services
 {

@@ -6,12 +6,9 @@ using IposCoreXPO.HQR;
 using MimeKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
-using System.IO;
 using Microsoft.AspNetCore.Http;
 using System.Xml.Linq;
 using System.Text;
-using Microsoft.Extensions.Primitives;
-using DevExpress.Xpo.DB;
 using System.Net;
 using System.Text.RegularExpressions;
 

@@ -3,10 +3,6 @@
 // Only the members that IposServices calls are here.
 using System.Linq.Expressions;
 
-namespace DevExpress.Xpo.DB { }
-namespace DevExpress.Xpo.DB.Helpers { }
-namespace DevExpress.Data.Linq.Helpers { }
-
 namespace DevExpress.Xpo
 {
     public class Session
