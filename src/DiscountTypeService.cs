@@ -59,8 +59,7 @@ namespace IposServices.Services
 
             // Voucher generators come first, then promotions, so GetAsync returns the first match
             // in that order.
-            discountTypeDtos = discountTypeDtos.Concat(promotionDtos).ToList();
-            return discountTypeDtos;
+            return discountTypeDtos.Concat(promotionDtos).ToList();
         }
     }
 }

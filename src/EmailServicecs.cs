@@ -294,8 +294,8 @@ namespace IposServices.Services
             }
             catch (Exception ex)
             {
-                LogHelper.LogError($"SMTP SERVER CONNECTION FAILED");
-                LogHelper.LogError($"{ex.Message}");
+                LogHelper.LogError("SMTP SERVER CONNECTION FAILED");
+                LogHelper.LogError(ex.Message);
 
                 throw;
             }
@@ -309,17 +309,14 @@ namespace IposServices.Services
             if (unitOfWork == null)
                 throw new Exception("UnitOfWork is not initialized");
 
-            var client = await unitOfWork.Query<Clients>()
+            return await unitOfWork.Query<Clients>()
                 .FirstOrDefaultAsync(x => x.Code == clientCode);
-
-            return client;
         }
 
         private async Task<string> LoadTemplateAsync(string fileName)
         {
             var path = Path.Combine(AppContext.BaseDirectory, "Templates", fileName);
-            var baseTemplate = await File.ReadAllTextAsync(path);
-            return baseTemplate;
+            return await File.ReadAllTextAsync(path);
         }
 
         private async Task<string> BuildReceiptTemplateAsync(string xmlContent, string templateFile)
@@ -355,7 +352,7 @@ namespace IposServices.Services
                        .Replace("{{BODY}}", EmailBodyText ?? "")
                        .Replace("{{FOOTER}}", EmailFooterText ?? "")
                        .Replace("{{SUPPORT}}", EmailSupport ?? "")
-                       .Replace("{{RECEIPT_TEXT}}", escapedReceiptText ?? "")
+                       .Replace("{{RECEIPT_TEXT}}", escapedReceiptText)
                        .Replace("{{PRIMARY_COLOR}}", EmailPrimaryColor ?? "");
 
             return html;
