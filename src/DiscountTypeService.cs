@@ -18,13 +18,13 @@ namespace IposServices.Services
         {
             // Builds the whole merged list and then searches it, so a lookup costs as much as a
             // full listing; the filter is ignored here.
-            DiscountTypeDto? dttDto = (await GetListAsync(null)).FirstOrDefault(dt => dt.DiscountTypeId == id);
+            DiscountTypeDto? discountTypeDto = (await GetListAsync(null)).FirstOrDefault(dt => dt.DiscountTypeId == id);
 
-            if (dttDto == null)
+            if (discountTypeDto == null)
             {
                 throw new KeyNotFoundException("Discount type not found.");
             }
-            return dttDto;
+            return discountTypeDto;
         }
 
         public async Task<List<DiscountTypeDto>> GetListAsync(DateListFilter filter)
