@@ -29,7 +29,7 @@ namespace IposServices.Services
 
         public async Task<List<DiscountTypeDto>> GetListAsync(DateListFilter filter)
         {
-            List<DiscountTypeDto> discountTypeDtos = await unitOfWork.Query<VoucherGenerators>()
+            List<DiscountTypeDto> voucherGeneratorDtos = await unitOfWork.Query<VoucherGenerators>()
                 .Select(vg => new DiscountTypeDto
                 {
                     DiscountTypeId = "V" + vg.VoucherGeneratorId,
@@ -59,7 +59,7 @@ namespace IposServices.Services
 
             // Voucher generators come first, then promotions, so GetAsync returns the first match
             // in that order.
-            return discountTypeDtos.Concat(promotionDtos).ToList();
+            return voucherGeneratorDtos.Concat(promotionDtos).ToList();
         }
     }
 }
